@@ -1,0 +1,10 @@
+using System.Windows.Forms;
+using System.Drawing;
+
+namespace SolutionsFrameworkService.ELRITRA.Resources.Controls {
+    public class AutoScrollFlowlayoutControl : FlowLayoutPanel {
+        protected override System.Drawing.Point ScrollToControl(Control PobjActiveControl) {
+            return this.AutoScrollPosition;
+        }
+    }
+}
