@@ -146,4 +146,20 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
 
 
     }
+
+    public enum Windows7TaskbarState
+    {
+        NoProgress = 0,
+        Indeterminate = 1,
+        Normal = 2,
+        Error = 4,
+        Paused = 8
+    }
+
+    [ComImport]
+    [Guid("56FDF344-FD6D-11d0-958A-006097C9A090")]
+    [ClassInterface(ClassInterfaceType.None)]
+    internal class CTaskbarList
+    {
+    }
 }

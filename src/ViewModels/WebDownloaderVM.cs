@@ -201,7 +201,7 @@ Downloader.OnInstallFileNotFound += Downloader_OnInstallEvent;
 /// </summary>
 public void StartDownload(bool isRetry = false)
 {
-Downloader.TransferType = WebDownloaderInstaller.TransferTypeEnum.download;
+Downloader.TransferType = 0; // BITS download, WebClient when BITS can't be had
 bool bDownload = false;
 if (isRetry)
 {
