@@ -50,7 +50,10 @@ namespace HP.SupportFramework.Common.Utilities
             if (doc == null)
             {
                 doc = new XmlDocument();
-                doc.Load(path);
+                using (var stream = File.OpenRead(path))
+                {
+                    doc.Load(stream);
+                }
             }
             else
             {
