@@ -54,10 +54,12 @@ namespace SolutionsFrameworkService.ELRITRA.Models
 
                 string Location = Assembly.GetExecutingAssembly().Location;
 
-                string elritraProcess = Location.Substring(Location.LastIndexOf("\\") + 1);
-                elritraProcess = elritraProcess.Substring(0, elritraProcess.Length - 4);
+                string elritraProcess = Path.GetFileNameWithoutExtension(Location);
 
                 int existingExeCount = ProcessAPI.GetProcessesCountByNameForUserSID(elritraProcess, CommonUtils.ProcessOwnerSID);
+                // Under Mono each program's process bears the runtime's name; its command line names the assembly.
+                if (Type.GetType("Mono.Runtime") != null)
+                    existingExeCount = System.Diagnostics.Process.GetProcesses().Count(p => File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0').Any(a => Path.GetFileName(a) == Path.GetFileName(Location)) && ProcessAPI.GetSidFromPid(p.Id) == CommonUtils.ProcessOwnerSID);
                 if (DebugLog.IsDebug)
                 {
                     DebugLog.LogDebugMessage("existingExeCount=" + existingExeCount.ToString()  + "; elritraProcess=" + elritraProcess , DebugLog.IndentType.None);                    

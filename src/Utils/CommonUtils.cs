@@ -23,6 +23,8 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
 
         public static bool Is64Bit()
         {
+            // Off Windows there is no system directory, hence no WOW64.
+            if (string.IsNullOrEmpty(Environment.SystemDirectory)) return false;
             var winDir = Path.GetPathRoot(Environment.SystemDirectory);
             var filePath = winDir + "windows\\syswow64\\notepad.exe";
             return File.Exists(filePath);
@@ -136,6 +138,9 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
         {
             try
             {
+                // No Network List Manager off Windows: the network interfaces answer instead.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                    return System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable();
                 // This late-binds the Network List Manager COM object by CLSID. If it cannot be
                 // created or queried, the catch reports no connection.
                 var type = Type.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B"));
@@ -182,13 +187,16 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
         /// </summary>
         public static bool HasMoreDiskSpace(double size)
         {
-            ManagementClass mgmtClass = new ManagementClass("Win32_DiskPartition");
-            ManagementObjectCollection partitionCollection = mgmtClass.GetInstances();
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher();
+            ManagementClass mgmtClass = null;
+            ManagementObjectCollection partitionCollection = null;
+            ManagementObjectSearcher searcher = null;
             ManagementObjectCollection queryCollection = null;
 
             try
             {
+                mgmtClass = new ManagementClass("Win32_DiskPartition");
+                partitionCollection = mgmtClass.GetInstances();
+                searcher = new ManagementObjectSearcher();
                 var Damaged_Hdd = "";
                 // The drive letter of %windir%, such as "C". Contains() matches the DeviceID, such
                 // as "C:", as a substring.
@@ -227,11 +235,14 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
             }
             finally
             {
-                searcher.Dispose();
+                if (searcher != null)
+                    searcher.Dispose();
                 if (queryCollection != null)
                     queryCollection.Dispose();
-                mgmtClass.Dispose();
-                partitionCollection.Dispose();
+                if (mgmtClass != null)
+                    mgmtClass.Dispose();
+                if (partitionCollection != null)
+                    partitionCollection.Dispose();
             }
         }
     }

@@ -33,10 +33,10 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
                 DebugLog.LogDebugMessage("CollectSystemInfo entered", DebugLog.IndentType.None);
             }
 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-                    new ObjectQuery("SELECT * FROM Win32_OperatingSystem"));
             try
             {
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                    new ObjectQuery("SELECT * FROM Win32_OperatingSystem"));
                 String sku = "";
                 String osarch = "";
                 String osver = "";
