@@ -47,7 +47,7 @@ namespace SolutionsFrameworkService.ELRITRA.Tests
         }
 
         [Fact]
-        public void DownloadRequestRecordsFileThenStartsOrPipesToElritra()
+        public void DownloadRequestRecordsFileThenStartsOrPipesToElritraWindow()
         {
             CommonUtils.InitFolders(0);
             File.Delete(CommonUtils.ELRITRADataXmlFile);
@@ -61,7 +61,13 @@ namespace SolutionsFrameworkService.ELRITRA.Tests
             Thread.Sleep(2000);
             Assert.Single(RunningElritra());
             XmlDocument doc = null;
-            XmlUtils.LoadOrSaveXMLDoc(ref doc, CommonUtils.ELRITRADataXmlFile);
+            // The window sets each row's status as it takes the file, the second one through the pipe.
+            for (int i = 0; i < 100 && (doc == null || doc.SelectNodes("//DownloadStatus[.='0']").Count > 0); i++)
+            {
+                Thread.Sleep(200);
+                try { doc = null; XmlUtils.LoadOrSaveXMLDoc(ref doc, CommonUtils.ELRITRADataXmlFile); } catch (IOException) { } catch (XmlException) { }
+            }
+            Assert.Equal(0, doc.SelectNodes("//DownloadStatus[.='0']").Count);
             Assert.Equal(new[] { "http://a.vendor.example/x.exe", "http://a.vendor.example/y.exe" },
                 doc.SelectNodes("ELRITRAData/ELRITRAFiles/ELRITRAFile/DownloadUrl").Cast<XmlNode>().Select(n => n.InnerText));
             Assert.Equal("en", doc.SelectSingleNode("ELRITRAData/Properties/Language").InnerText);

@@ -27,9 +27,12 @@ namespace SolutionsFrameworkService.ELRITRA.Tests
                 if (certificate != null) return;
                 string dir = Path.Combine(Path.GetTempPath(), "elritra-tls");
                 Directory.CreateDirectory(dir);
-                Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=files.vendor.example -addext subjectAltName=DNS:files.vendor.example -keyout key.pem -out cert.pem", dir);
-                Run("openssl", "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1", dir);
-                Run("cert-sync", "--user cert.pem", dir);
+                if (!File.Exists(Path.Combine(dir, "cert.pfx")))
+                {
+                    Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=files.vendor.example -addext subjectAltName=DNS:files.vendor.example -keyout key.pem -out cert.pem", dir);
+                    Run("openssl", "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1", dir);
+                    Run("cert-sync", "--user cert.pem", dir);
+                }
                 certificate = new X509Certificate2(Path.Combine(dir, "cert.pfx"), string.Empty);
                 var listener = new TcpListener(IPAddress.Loopback, 443);
                 listener.Start();
@@ -78,7 +81,7 @@ namespace SolutionsFrameworkService.ELRITRA.Tests
                     }
                 }
             }
-            catch (IOException) { }
+            catch (Exception) { }
         }
     }
 }

@@ -613,7 +613,7 @@ DebugLog.LogDebugMessage("GetFileSizeFromHistoryFile for " + RemoteFileUrl);
 ulong dwFileSize = 0;
 try
 {
-string pastHistoryXMLPath = CommonUtils.AppDataFolder + @"\ELRITRAHistory.xml";
+string pastHistoryXMLPath = CommonUtils.HistoryXmlFile;
 XmlDocument pastHistoryXML = null;
 if (File.Exists(pastHistoryXMLPath))
 {
