@@ -44,24 +44,39 @@ namespace SolutionsFrameworkService.ELRITRA.Tests
             Assert.True(File.Exists(marker));
         }
 
-        [Fact]
-        public void DownloadWithoutBitsGoesThroughWebClient()
+        private static WebDownloaderInstaller Download(string name, bool isInstaller)
         {
             TlsFileServer.EnsureStarted();
             CommonUtils.InitFolders(0);
             var downloader = new WebDownloaderInstaller
             {
-                RemoteFileUrl = TlsFileServer.Url + "webclient.exe",
-                LocalfilePath = Path.Combine(Path.GetTempPath(), "elritra-webclient.exe"),
+                RemoteFileUrl = TlsFileServer.Url + name,
+                LocalfilePath = Path.Combine(Path.GetTempPath(), "elritra-" + name),
                 TransferType = 0,
+                IsInstaller = isInstaller,
             };
             downloader.OnDownloadComplete += (sender, e) => { };
             File.Delete(downloader.LocalfilePath);
             downloader.DownloadFileSync();
+            return downloader;
+        }
+
+        [Fact]
+        public void DownloadWithoutBitsGoesThroughWebClient()
+        {
+            WebDownloaderInstaller downloader = Download("webclient.zip", false);
             Assert.Equal("0", downloader.ErrorCode);
             Assert.Equal(1, downloader.TransferType);
             Assert.Equal(WebDownloaderInstaller.DownloadStatusType.Downloaded, downloader.DownloadStatus);
             Assert.Equal(TlsFileServer.Size, new FileInfo(downloader.LocalfilePath).Length);
+        }
+
+        [Fact]
+        public void UnsignedInstallerFailsItsSignatureCheck()
+        {
+            WebDownloaderInstaller downloader = Download("unsigned.exe", true);
+            Assert.Equal(WebDownloaderInstaller.DownloadStatusType.Failed, downloader.DownloadStatus);
+            Assert.Equal("DIA_SIG", downloader.ErrorCode);
         }
 
         [Fact]
