@@ -12,28 +12,36 @@ using System.Threading;
 namespace SolutionsFrameworkService.ELRITRA.Tests
 {
     // An https file server on this machine for files.vendor.example (pointed at 127.0.0.1 in
-    // /etc/hosts by .ci/run), with a self-signed certificate that the user's Mono store trusts.
-    // Every path serves Size bytes, slowly enough that a download can be watched or cancelled.
+    // /etc/hosts by .ci/run), with a self-signed certificate that the user's Mono store trusts,
+    // together with a test CA that signs installers. A path published with PublishInstaller serves
+    // that file; every other path serves Size bytes, slowly enough that a download can be watched
+    // or cancelled.
     internal static class TlsFileServer
     {
         public const string Url = "https://files.vendor.example/pub/";
         public const int Size = 200000;
         private static X509Certificate2 certificate;
+        public static readonly string Marker = Path.Combine(Path.GetTempPath(), "elritra-installed");
+        private static readonly string Dir = Path.Combine(Path.GetTempPath(), "elritra-tls");
 
         public static void EnsureStarted()
         {
             lock (typeof(TlsFileServer))
             {
                 if (certificate != null) return;
-                string dir = Path.Combine(Path.GetTempPath(), "elritra-tls");
-                Directory.CreateDirectory(dir);
-                if (!File.Exists(Path.Combine(dir, "cert.pfx")))
-                {
-                    Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=files.vendor.example -addext subjectAltName=DNS:files.vendor.example -keyout key.pem -out cert.pem", dir);
-                    Run("openssl", "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1", dir);
-                    Run("cert-sync", "--user cert.pem", dir);
-                }
-                certificate = new X509Certificate2(Path.Combine(dir, "cert.pfx"), string.Empty);
+                Directory.CreateDirectory(Path.Combine(Dir, "files"));
+                // Made anew for each run, under subjects of their own: cert-sync keeps its BTLS store under
+                // subject hashes, so a new certificate with an earlier one's subject is dropped with it.
+                string unique = "/OU=" + DateTime.Now.Ticks;
+                Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=files.vendor.example" + unique + " -addext subjectAltName=DNS:files.vendor.example -keyout key.pem -out cert.pem", Dir);
+                Run("openssl", "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1", Dir);
+                Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=ELRITRA-Test-CA" + unique + " -addext basicConstraints=critical,CA:TRUE -keyout ca.key -out ca.pem", Dir);
+                Run("openssl", "req -newkey rsa:2048 -nodes -subj /CN=ELRITRA-Test-Signer -keyout signer.key -out signer.csr", Dir);
+                Run("openssl", "x509 -req -days 2 -in signer.csr -CA ca.pem -CAkey ca.key -CAcreateserial -out signer.pem", Dir);
+                // One bundle: a later cert-sync --user with another file leaves the earlier one untrusted.
+                File.WriteAllText(Path.Combine(Dir, "trusted.pem"), File.ReadAllText(Path.Combine(Dir, "cert.pem")) + File.ReadAllText(Path.Combine(Dir, "ca.pem")));
+                Run("cert-sync", "--user trusted.pem", Dir);
+                certificate = new X509Certificate2(Path.Combine(Dir, "cert.pfx"), string.Empty);
                 var listener = new TcpListener(IPAddress.Loopback, 443);
                 listener.Start();
                 new Thread(() =>
@@ -58,6 +66,22 @@ namespace SolutionsFrameworkService.ELRITRA.Tests
             }
         }
 
+        // Serves, under name, a tiny installer that leaves the file Marker and exits 0, signed by the
+        // test CA; when altered, one byte of its code is changed after signing.
+        public static void PublishInstaller(string name, bool altered)
+        {
+            EnsureStarted();
+            File.WriteAllText(Path.Combine(Dir, "setup.cs"), "class Setup { static void Main() { System.IO.File.WriteAllText(@\"" + Marker + "\", \"0\"); } }");
+            Run("mcs", "-out:setup.exe setup.cs", Dir);
+            string served = Path.Combine(Dir, "files", name);
+            File.Delete(served);
+            Run("osslsigncode", "sign -certs signer.pem -key signer.key -in setup.exe -out \"" + served + "\"", Dir);
+            if (!altered) return;
+            byte[] bytes = File.ReadAllBytes(served);
+            bytes[0x210] ^= 0xFF;
+            File.WriteAllBytes(served, bytes);
+        }
+
         private static void Serve(TcpClient client)
         {
             try
@@ -69,9 +93,16 @@ namespace SolutionsFrameworkService.ELRITRA.Tests
                     var reader = new StreamReader(stream, Encoding.ASCII);
                     string requestLine = reader.ReadLine();
                     while (!string.IsNullOrEmpty(reader.ReadLine())) { }
-                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/octet-stream\r\nContent-Length: " + Size + "\r\nConnection: close\r\n\r\n");
+                    string served = Path.Combine(Dir, "files", Path.GetFileName(requestLine.Split(' ', '?')[1]));
+                    byte[] body = File.Exists(served) ? File.ReadAllBytes(served) : null;
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/octet-stream\r\nContent-Length: " + (body == null ? Size : body.Length) + "\r\nConnection: close\r\n\r\n");
                     stream.Write(head, 0, head.Length);
                     if (!requestLine.StartsWith("GET")) return;
+                    if (body != null)
+                    {
+                        stream.Write(body, 0, body.Length);
+                        return;
+                    }
                     var chunk = new byte[Size / 40];
                     for (int sent = 0; sent < Size; sent += chunk.Length)
                     {

@@ -111,6 +111,22 @@ namespace SolutionsFrameworkService.ELRITRA.Tests
         }
 
         [Fact]
+        public void InstallNowRunsASignedInstallerAndReportsItsExitCode()
+        {
+            File.Delete(TlsFileServer.Marker);
+            TlsFileServer.PublishInstaller("setup.exe", false);
+            frmMain form = Open(TlsFileServer.Url + "setup.exe");
+            WebDownloaderVM vm = OnForm(form, () => form.ViewModels.Single());
+            WaitFor(() => OnForm(form, () => vm.ActionButton.Text) == Text("Button_InstallNow"));
+            form.Invoke(new Action(vm.ActionButton.PerformClick));
+            WaitFor(() => OnForm(form, () => vm.ActionButton.Text) == Text("Button_Reinstall"));
+            Assert.True(File.Exists(TlsFileServer.Marker));
+            Assert.StartsWith(Text("ProgressStatus_InstallComplete"), OnForm(form, () => vm.ProgressTextLabel.Text));
+            WaitFor(() => Reported("f8=0&f9=") && Reported("&f12=0&"));
+            Close(form);
+        }
+
+        [Fact]
         public void CancelThenRetryARunningDownload()
         {
             frmMain form = Open(TlsFileServer.Url + "job3.pdf");

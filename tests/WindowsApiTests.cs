@@ -72,11 +72,17 @@ namespace SolutionsFrameworkService.ELRITRA.Tests
         }
 
         [Fact]
-        public void UnsignedInstallerFailsItsSignatureCheck()
+        public void InstallerPassesItsSignatureCheckOnlyWhenSignedByATrustedCaAndUnaltered()
         {
-            WebDownloaderInstaller downloader = Download("unsigned.exe", true);
-            Assert.Equal(WebDownloaderInstaller.DownloadStatusType.Failed, downloader.DownloadStatus);
-            Assert.Equal("DIA_SIG", downloader.ErrorCode);
+            TlsFileServer.PublishInstaller("signed.exe", false);
+            TlsFileServer.PublishInstaller("altered.exe", true);
+            Assert.Equal(WebDownloaderInstaller.DownloadStatusType.Downloaded, Download("signed.exe", true).DownloadStatus);
+            foreach (string name in new[] { "unsigned.exe", "altered.exe" })
+            {
+                WebDownloaderInstaller downloader = Download(name, true);
+                Assert.Equal(WebDownloaderInstaller.DownloadStatusType.Failed, downloader.DownloadStatus);
+                Assert.Equal("DIA_SIG", downloader.ErrorCode);
+            }
         }
 
         [Fact]

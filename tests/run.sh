@@ -4,6 +4,8 @@ set -e
 cd "$(dirname "$0")/.."
 dotnet build tests/ELRITRA.Tests.csproj -nologo -v q
 cd tests/bin/Debug/net48
+# Maps the Windows paths that the code builds with backslashes onto real folders (see README).
+export MONO_IOMAP=all
 set +e
 xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" ELRITRA.Tests.dll -noshadow -parallel none > test.log 2>&1
 rc=$?

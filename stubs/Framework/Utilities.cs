@@ -133,15 +133,15 @@ namespace HP.SupportFramework.Common.Security
 {
     public static class WinTrust
     {
-        // Valid only when the file carries an embedded Authenticode signature whose certificate
-        // chain builds; an unsigned file is false.
+        // Valid only when the file's embedded Authenticode signature matches the file's contents
+        // and chains to a root the user trusts, with no revocation lookups; Mono's own verifier
+        // does that work. An unsigned or altered file is false.
         public static bool VerifyEmbeddedSignature(string path)
         {
             try
             {
-                var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(
-                    System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(path));
-                return new System.Security.Cryptography.X509Certificates.X509Chain().Build(cert);
+                var signature = new Mono.Security.Authenticode.AuthenticodeDeformatter(path);
+                return signature.Reason == 0 && signature.IsTrusted();
             }
             catch
             {
