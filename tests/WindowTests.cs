@@ -159,6 +159,8 @@ namespace SolutionsFrameworkService.ELRITRA.Tests
             string url = TlsFileServer.Url + "job5.pdf";
             frmMain form = Open(url, "http://files.vendor.example/job5.pdf");
             WaitFor(() => OnForm(form, () => form.ViewModels[0].Downloader.DownloadStatus) == WebDownloaderInstaller.DownloadStatusType.Downloaded);
+            // The row saves its last status after its report; the window is reopened only once it has.
+            WaitFor(() => File.ReadAllText(CommonUtils.ELRITRADataXmlFile).Contains("<DownloadStatus>6</DownloadStatus>"));
             Close(form);
             File.WriteAllText(CommonUtils.HistoryXmlFile, "<ELRITRAHistory><ELRITRAFile><DownloadUrl>" + url.ToUpper() + "</DownloadUrl><DownloadSize>4321</DownloadSize></ELRITRAFile></ELRITRAHistory>");
             form = Open();
