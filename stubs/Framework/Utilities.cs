@@ -57,7 +57,12 @@ namespace HP.SupportFramework.Common.Utilities
             }
             else
             {
-                doc.Save(path);
+                // Truncate only once the file is open: Mono's FileMode.Create empties it before a sharing check fails.
+                using (var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
+                {
+                    stream.SetLength(0);
+                    doc.Save(stream);
+                }
             }
         }
 
