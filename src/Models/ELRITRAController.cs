@@ -59,7 +59,7 @@ namespace SolutionsFrameworkService.ELRITRA.Models
                 int existingExeCount = ProcessAPI.GetProcessesCountByNameForUserSID(elritraProcess, CommonUtils.ProcessOwnerSID);
                 // Under Mono each program's process bears the runtime's name; its command line names the assembly.
                 if (Type.GetType("Mono.Runtime") != null)
-                    existingExeCount = System.Diagnostics.Process.GetProcesses().Count(p => File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0').Any(a => Path.GetFileName(a) == Path.GetFileName(Location)) && ProcessAPI.GetSidFromPid(p.Id) == CommonUtils.ProcessOwnerSID);
+                    existingExeCount = System.Diagnostics.Process.GetProcesses().Count(p => { try { return File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0').Any(a => Path.GetFileName(a) == Path.GetFileName(Location)) && ProcessAPI.GetSidFromPid(p.Id) == CommonUtils.ProcessOwnerSID; } catch { return false; } }); // a process may end while it is counted
                 if (DebugLog.IsDebug)
                 {
                     DebugLog.LogDebugMessage("existingExeCount=" + existingExeCount.ToString()  + "; elritraProcess=" + elritraProcess , DebugLog.IndentType.None);                    
