@@ -38,7 +38,7 @@ namespace SolutionsFrameworkService.ELRITRA
             Application.EnableVisualStyles();
             var form = new frmMain();
             var pipeThread = new Thread(() => ServePipe(form)) { IsBackground = true };
-            pipeThread.Start();
+            form.Load += (s, e) => pipeThread.Start();
             Application.Run(form);
         }
 
@@ -46,13 +46,17 @@ namespace SolutionsFrameworkService.ELRITRA
         // gets its row, and the window comes to the front.
         private static void ServePipe(frmMain form)
         {
+            NamedPipeServerStream next = null;
             while (!form.IsFormCloseNow)
             {
                 try
                 {
-                    using (var server = new NamedPipeServerStream(CommonUtils.ELRITRAPipeName, PipeDirection.In))
+                    using (var server = next ?? NewPipeServer())
                     {
+                        next = null;
                         server.WaitForConnection();
+                        // A client may connect while this one is served; under Mono what it wrote is lost when this instance is disposed, so the next one listens already.
+                        next = NewPipeServer();
                         var buffer = new MemoryStream();
                         server.CopyTo(buffer);
                         string url = Encoding.ASCII.GetString(buffer.ToArray());
@@ -70,6 +74,11 @@ namespace SolutionsFrameworkService.ELRITRA
                     Thread.Sleep(500);
                 }
             }
+        }
+
+        private static NamedPipeServerStream NewPipeServer()
+        {
+            return new NamedPipeServerStream(CommonUtils.ELRITRAPipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances);
         }
     }
 }
