@@ -1,6 +1,7 @@
 // Stand-in for the maker's local web-service host (not to be had): listens on localhost, creates
 // the ELRITRA controller that a request's path names with the request's query string, runs its
 // DefaultAction() and writes the result back as XML, or as JSON when the caller accepts JSON.
+// It serves one request at a time.
 using System;
 using System.Configuration;
 using System.IO;
@@ -37,7 +38,7 @@ namespace HP.SSF.WebService
                     HttpListenerContext context;
                     try { context = listener.GetContext(); }
                     catch (HttpListenerException) { return; }
-                    ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                    Handle(context);
                 }
             }) { IsBackground = true }.Start();
             return listener;
