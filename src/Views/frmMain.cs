@@ -8,6 +8,7 @@ namespace SolutionsFrameworkService.ELRITRA.Views
     using System;
     using System.Collections.Generic;
     using System.Drawing;
+    using System.Threading;
     using System.Windows.Forms;
     using System.Xml;
     using HP.SupportFramework.Common.Utilities;
@@ -134,7 +135,12 @@ namespace SolutionsFrameworkService.ELRITRA.Views
             }
             catch { }
             string errorText = string.Join(";", ViewModels.ConvertAll(vm => vm.Downloader.ErrorText).FindAll(t => !string.IsNullOrEmpty(t)));
-            Reporting.SendIISLog(ViewModels.Count, feedbackResponse, feedbackComment, errorText);
+            // Under Mono the report's request needs pool threads, which rows' timers hold while they
+            // wait in Invoke for this thread; so it runs on its own thread while this one pumps.
+            var report = new Thread(() => Reporting.SendIISLog(ViewModels.Count, feedbackResponse, feedbackComment, errorText));
+            report.Start();
+            while (report.IsAlive)
+                CommonUtils.YieldedDelay(100);
             notifyIcon.Visible = false;
         }
     }
