@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -71,6 +72,8 @@ namespace SolutionsFrameworkService.ELRITRA.Tests
             Assert.Equal(new[] { "http://a.vendor.example/x.exe", "http://a.vendor.example/y.exe" },
                 doc.SelectNodes("ELRITRAData/ELRITRAFiles/ELRITRAFile/DownloadUrl").Cast<XmlNode>().Select(n => n.InnerText));
             Assert.Equal("en", doc.SelectSingleNode("ELRITRAData/Properties/Language").InnerText);
+            DateTime start = DateTime.ParseExact(doc.SelectSingleNode("ELRITRAData/Properties/Start").InnerText, "MM/dd/yyyy HH:mm:ss 'UTC'", CultureInfo.InvariantCulture);
+            Assert.InRange(DateTime.UtcNow - start, TimeSpan.Zero, TimeSpan.FromMinutes(5));
             foreach (var p in RunningElritra()) p.Kill();
         }
 

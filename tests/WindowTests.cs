@@ -179,6 +179,7 @@ namespace SolutionsFrameworkService.ELRITRA.Tests
             frmMain form = Open("http://files.vendor.example/job6.exe");
             Close(form);
             WaitFor(() => Reported("session.html"));
+            Assert.True(Reported("f15=" + DateTime.UtcNow.ToString("yyyy-MM-dd")));
         }
     }
 }

@@ -190,7 +190,7 @@ namespace SolutionsFrameworkService.ELRITRA.Models
                     Registry.Users.CreateSubKey(CommonUtils.UserSettingsKeyPath).SetValue("SessionID", sessionId);
                     XmlUtils.AddXmlNode(ref doc, "SessionID", sessionId, infoNode);
                     XmlUtils.AddXmlNode(ref doc, "AppVersion", Assembly.GetExecutingAssembly().GetName().Version.ToString(), infoNode);
-                    XmlUtils.AddXmlNode(ref doc, "Start", DateTime.Now.ToUniversalTime().ToString("MM/dd/yyyy hh:mm:ss UTC"), infoNode);
+                    XmlUtils.AddXmlNode(ref doc, "Start", DateTime.Now.ToUniversalTime().ToString("MM/dd/yyyy HH:mm:ss UTC", System.Globalization.CultureInfo.InvariantCulture), infoNode);
                     XmlUtils.AddXmlNode(ref doc, "Language", inParams.LC, infoNode);
                     XmlUtils.AddXmlNode(ref doc, "Country", inParams.CC, infoNode);
                     XmlUtils.AddXmlNode(ref doc, "FeedbackResponse", string.Empty, infoNode);

@@ -267,7 +267,7 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
                     // Taken in UTC with the invariant culture so the text does not depend on the
                     // machine's time zone or regional settings. It is encoded because it holds a
                     // space and colons.
-                    string timestamp = DateTime.UtcNow.ToString("yyyy-dd-MM HH:mm:ss", System.Globalization.DateTimeFormatInfo.InvariantInfo);
+                    string timestamp = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.DateTimeFormatInfo.InvariantInfo);
                     reportQuery.Append("&f15=" + HttpUtility.UrlEncode(timestamp));
 
                     reportQuery.Append(trimmedError + "&end");

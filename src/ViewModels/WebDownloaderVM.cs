@@ -580,13 +580,13 @@ XmlUtils.AddOrUpdateXmlNode(ref elritraDataFile, "AttemptType", Convert.ToInt16(
 if (Downloader.DownloadJobId != Guid.Empty)
 XmlUtils.AddOrUpdateXmlNode(ref elritraDataFile, "DownloadJobId", Downloader.DownloadJobId.ToString(), elritraFileNode);
 XmlUtils.AddOrUpdateXmlNode(ref elritraDataFile, "DownloadStatus", Convert.ToInt16(Downloader.DownloadStatus).ToString(), elritraFileNode);
-XmlUtils.AddOrUpdateXmlNode(ref elritraDataFile, "DownloadStart", Downloader.DownloadStart.ToString("MM/dd/yyyy HH:mm:ss"), elritraFileNode);
+XmlUtils.AddOrUpdateXmlNode(ref elritraDataFile, "DownloadStart", Downloader.DownloadStart.ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), elritraFileNode);
 // The progress is read from the bar, not from DownloadProgress, so what is saved is what was last
 // shown.
 XmlUtils.AddOrUpdateXmlNode(ref elritraDataFile, "DownloadProgress", ProgressBarStatus.Value.ToString(), elritraFileNode);
 XmlUtils.AddOrUpdateXmlNode(ref elritraDataFile, "DownloadSize", Downloader.DownloadSize.ToString(), elritraFileNode);
 XmlUtils.AddOrUpdateXmlNode(ref elritraDataFile, "InstallStatus", Convert.ToInt16(Downloader.InstallStatus).ToString(), elritraFileNode);
-XmlUtils.AddOrUpdateXmlNode(ref elritraDataFile, "InstallStart", Downloader.InstallStart.ToString("MM/dd/yyyy HH:mm:ss"), elritraFileNode);
+XmlUtils.AddOrUpdateXmlNode(ref elritraDataFile, "InstallStart", Downloader.InstallStart.ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), elritraFileNode);
 if (Downloader.MainExitCode != null)
 XmlUtils.AddOrUpdateXmlNode(ref elritraDataFile, "MainExitCode", Downloader.MainExitCode.ToString(), elritraFileNode);
 if (Downloader.SubExitCode != null)
