@@ -35,6 +35,8 @@ public HPButton ActionButton;
 public AttemptType AttemptTypeValue;
 public bool IsInstallationCompleted;
 public static bool IsMultipleDownload;
+// The rows of one window load, change and save the data file in turn.
+private static readonly object dataFileLock = new object();
 public ToolTipIcon TrayIcon;
 public string DownloadText;
 public delegate void DownloaderVMEventHandler(object sender);
@@ -571,6 +573,8 @@ internal void UpdateELRITRAFileNode()
 {
 try
 {
+lock (dataFileLock)
+{
 XmlDocument elritraDataFile = null;
 XmlUtils.LoadOrSaveXMLDoc(ref elritraDataFile, CommonUtils.ELRITRADataXmlFile);
 XmlNode elritraFileNode = elritraDataFile.DocumentElement.SelectSingleNode("ELRITRAFiles/ELRITRAFile[DownloadUrl='" + Downloader.RemoteFileUrl + "']");
@@ -593,6 +597,7 @@ if (Downloader.SubExitCode != null)
 XmlUtils.AddOrUpdateXmlNode(ref elritraDataFile, "SubExitCode", Downloader.SubExitCode.ToString(), elritraFileNode);
 }
 XmlUtils.LoadOrSaveXMLDoc(ref elritraDataFile, CommonUtils.ELRITRADataXmlFile);
+}
 // A short pause after saving, so writes from several downloads in a row are spaced out.
 CommonUtils.YieldedDelay(20, null);
 }
