@@ -187,7 +187,7 @@ namespace SolutionsFrameworkService.ELRITRA.Models
                     XmlNode infoNode = XmlUtils.AddXmlNode(ref doc, "Properties", null, rootNode);
 
                     string sessionId = Guid.NewGuid().ToString();
-                    Registry.Users.CreateSubKey(CommonUtils.UserSettingsKeyPath).SetValue("SessionID", sessionId);
+                    using (RegistryKey settingsKey = Registry.Users.CreateSubKey(CommonUtils.UserSettingsKeyPath)) settingsKey.SetValue("SessionID", sessionId);
                     XmlUtils.AddXmlNode(ref doc, "SessionID", sessionId, infoNode);
                     XmlUtils.AddXmlNode(ref doc, "AppVersion", Assembly.GetExecutingAssembly().GetName().Version.ToString(), infoNode);
                     XmlUtils.AddXmlNode(ref doc, "Start", DateTime.Now.ToUniversalTime().ToString("MM/dd/yyyy HH:mm:ss UTC", System.Globalization.CultureInfo.InvariantCulture), infoNode);
@@ -243,7 +243,7 @@ namespace SolutionsFrameworkService.ELRITRA.Models
             }
             catch (Exception exp)
             {
-                return;
+                throw;
             }
         }
     }
