@@ -273,10 +273,11 @@ namespace SolutionsFrameworkService.ELRITRA.Models
             {
                 if (size > 0)
                 {
-                    // BG_SIZE_UNKNOWN is -1, so the cast makes it 0xFFFFFFFF. A reported total of
-                    // that value is not taken as the size. Only the first known size is stored and
+                    // BG_SIZE_UNKNOWN is -1, so the cast makes it 0xFFFFFFFFFFFFFFFF, as BITS reports
+                    // an unknown total and WebClient's -1 becomes. A reported total of that value is
+                    // not taken as the size. Only the first known size is stored and
                     // raises OnDownloadSizeRetrieved.
-                    if (DownloadSize == 0 && size != (uint)BG_SIZE_UNKNOWN)
+                    if (DownloadSize == 0 && size != (ulong)BG_SIZE_UNKNOWN)
                     {
                         this.DownloadSize = size;
                         this.DownloadSizeAdvisory = size;
@@ -360,7 +361,8 @@ namespace SolutionsFrameworkService.ELRITRA.Models
                 // A per-user registry value overrides the configured transfer type. Any value
                 // other than 0 (BITS) or 1 (WebClient) falls back to 0, and a read or parse
                 // failure keeps the current value.
-                this.TransferType = Convert.ToInt16(Registry.Users.CreateSubKey(CommonUtils.UserSettingsKeyPath).GetValue("TransferType", this.TransferType.ToString()));
+                using (RegistryKey settingsKey = Registry.Users.CreateSubKey(CommonUtils.UserSettingsKeyPath))
+                    this.TransferType = Convert.ToInt16(settingsKey.GetValue("TransferType", this.TransferType.ToString()));
                 if (this.TransferType != 0 && this.TransferType != 1)
                     this.TransferType = 0;
             }
@@ -556,7 +558,8 @@ namespace SolutionsFrameworkService.ELRITRA.Models
                             {
                                 // A per-user registry value can override the priority. If it is
                                 // missing or invalid, the configured BITSPriority is kept.
-                                priority = (BG_JOB_PRIORITY)Convert.ToInt16(Registry.Users.CreateSubKey(CommonUtils.UserSettingsKeyPath).GetValue("BITSPriority", Convert.ToInt16(priority).ToString()));
+                                using (RegistryKey settingsKey = Registry.Users.CreateSubKey(CommonUtils.UserSettingsKeyPath))
+                                    priority = (BG_JOB_PRIORITY)Convert.ToInt16(settingsKey.GetValue("BITSPriority", Convert.ToInt16(priority).ToString()));
                             }
                             catch { }
                             if (DebugLog.IsDebug)
@@ -978,7 +981,7 @@ namespace SolutionsFrameworkService.ELRITRA.Models
                                 DebugLog.LogDebugMessage(this.ErrorText);
                         }
                         if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("SubExitCode=" + this.SubExitCode.ToString());
+                            DebugLog.LogDebugMessage("SubExitCode=" + this.SubExitCode);
                     }
                     if (!CommonUtils.YieldedDelay(500, AbortAction))
                         break;
