@@ -30,11 +30,13 @@ namespace SolutionsFrameworkService.ELRITRA.Models
 
                 if (Param.IsSetter)
                 {
-                    Microsoft.Win32.Registry.Users.CreateSubKey(CommonUtils.UserSettingsKeyPath).SetValue("UserOptin", Param.UserOptin.ToString());   
+                    using (Microsoft.Win32.RegistryKey settingsKey = Microsoft.Win32.Registry.Users.CreateSubKey(CommonUtils.UserSettingsKeyPath))
+                        settingsKey.SetValue("UserOptin", Param.UserOptin.ToString());
                 }
                 else
                 {
-                    Param.UserOptin = (String)Microsoft.Win32.Registry.Users.CreateSubKey(CommonUtils.UserSettingsKeyPath).GetValue("UserOptin", string.Empty);
+                    using (Microsoft.Win32.RegistryKey settingsKey = Microsoft.Win32.Registry.Users.CreateSubKey(CommonUtils.UserSettingsKeyPath))
+                        Param.UserOptin = (String)settingsKey.GetValue("UserOptin", string.Empty);
                 }
             }
             catch (Exception exp)

@@ -43,7 +43,9 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
 
                 // Each instance overwrites the three values, so the last one returned wins. A null
                 // property makes ToString throw and the OS step is abandoned.
-                foreach (ManagementObject mo1 in searcher.Get())
+                using (searcher)
+                using (ManagementObjectCollection osCollection = searcher.Get())
+                foreach (ManagementObject mo1 in osCollection)
                 {
                     sku = mo1["OperatingSystemSKU"].ToString() + ".";
                     osarch = mo1["OSArchitecture"].ToString();
@@ -163,6 +165,7 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
                     // WMI fallback below.
                     Object u = postKey.GetValue("UUID");
                     UUID = u == null ? "" : u.ToString();
+                    postKey.Close();
                 }
 
                 // Fallback just in case
