@@ -18,6 +18,8 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
         Color hpRedNormal = ColorTranslator.FromHtml("#FFD7410B");
         Color hpRedHiLite = ColorTranslator.FromHtml("#C1401A");
         Color linkColor = ColorTranslator.FromHtml("#007DBA");
+        Font normalFont = new Font(new FontFamily("HP Simplified"), 9.75F, System.Drawing.FontStyle.Bold);
+        Font linkFont = new Font(new FontFamily("HP Simplified"), 9.75F, System.Drawing.FontStyle.Regular);
 
         private bool _IsRedButton = false;
         /// <summary>
@@ -52,7 +54,7 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
 
         private void SeLinkColor()
         {
-            this.Font = new Font(new FontFamily("HP Simplified"), 9.75F, System.Drawing.FontStyle.Regular);
+            this.Font = linkFont;
             this.BackColor = Color.White;
             this.Cursor = Cursors.Hand;
             Invalidate();
@@ -70,7 +72,7 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
             this.EnabledChanged += new System.EventHandler(this.HPButton_EnabledChanged);
 
             SetNormalColor();
-            this.Font = new Font(new FontFamily("HP Simplified"), 9.75F, System.Drawing.FontStyle.Bold);
+            this.Font = normalFont;
         }
 
         void HPButton_EnabledChanged(object sender, EventArgs e)
@@ -114,6 +116,8 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
             SizeF sz = g.MeasureString(this.Text, this.Font);
             // Centres the text by measuring it with the current font.
             g.DrawString(this.Text, this.Font, textBrush, (this.Width / 2) - (sz.Width / 2), (this.Height / 2) - (sz.Height / 2));
+            aBrush.Dispose();
+            textBrush.Dispose();
         }
 
         private void HPButton_MouseEnter(object sender, EventArgs e)
@@ -133,7 +137,7 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
         {
             _IsLinkButton = false;
 
-            this.Font = new Font(new FontFamily("HP Simplified"), 9.75F, System.Drawing.FontStyle.Bold);
+            this.Font = normalFont;
             // Disabled buttons turn gray with the default cursor. EnabledChanged calls back here
             // so the look follows the state.
             if (this.Enabled)

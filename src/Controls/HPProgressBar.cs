@@ -97,7 +97,7 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
             rect.Width = (int)(rect.Width * percent);
 
             Rectangle rect1 = new Rectangle(0, 0, this.Width - 1, this.Height - 1);
-            g.FillRectangle(new SolidBrush(Color.Gainsboro), rect1);
+            g.FillRectangle(Brushes.Gainsboro, rect1);
             g.DrawRectangle(Pens.LightGray, rect1);
             g.FillRectangle(b, rect);
 
@@ -109,7 +109,7 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             RectangleF progressRectangle = (RectangleF)this.ClientRectangle;
             progressRectangle.Width=Convert.ToSingle(
-                 (progressRectangle.Width * this.Value / this.Maximum));
+                 (progressRectangle.Width * (this.Value - this.Minimum) / (this.Maximum - this.Minimum)));
             System.Drawing.Region progressRegion = new System.Drawing.Region(progressRectangle);
             System.Drawing.Region controlRegion = new System.Drawing.Region(this.ClientRectangle);
             controlRegion.Exclude(progressRegion);
@@ -121,7 +121,7 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
 
             g.Clip = controlRegion;
 
-            g.DrawString(text, hpFont, new SolidBrush(BarColor),  (this.Width / 2 ) - (Size.Width / 2) , 4);// Set the position of the text
+            g.DrawString(text, hpFont, b,  (this.Width / 2 ) - (Size.Width / 2) , 4);// Set the position of the text
 
             progressRegion.Dispose();
             controlRegion.Dispose();
