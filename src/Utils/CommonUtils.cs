@@ -67,6 +67,7 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
                 {
                     // Stays empty when the user key or the value is missing.
                     SessionID = (string)userKey.GetValue("SessionID", string.Empty);
+                    userKey.Close();
                 }
             }
             
@@ -87,6 +88,7 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
                     // Downloads folder ends up under whichever of the two is found first, and
                     // under the temp path if neither is.
                     personalFolder = (string)key.GetValue("{374DE290-123F-4565-9164-39C4925E467B}", (string)key.GetValue("Personal", personalFolder));
+                    key.Close();
                 }
             }
             catch 

@@ -106,7 +106,8 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
             {
                 // MS_SystemInformation lives in root\wmi, not cimv2. If several instances come
                 // back, the last one sets the fields.
-                foreach (ManagementObject wmi in WmiCall("wmi", "Select * from MS_SystemInformation"))
+                using (ManagementObjectCollection wmiCollection = WmiCall("wmi", "Select * from MS_SystemInformation"))
+                foreach (ManagementObject wmi in wmiCollection)
                 {
                     ProductNumber = wmi["SystemSKU"].ToString();
                     if (DebugLog.IsDebug)
@@ -139,7 +140,8 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
 
             try
             {
-                foreach (ManagementObject wmi in WmiCall("cimv2", "Select * from Win32_BIOS"))
+                using (ManagementObjectCollection wmiCollection = WmiCall("cimv2", "Select * from Win32_BIOS"))
+                foreach (ManagementObject wmi in wmiCollection)
                 {
                     SerialNumber = wmi["SerialNumber"].ToString();
                     if (DebugLog.IsDebug)
@@ -172,7 +174,8 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
                 if (UUID == "")
                 {
                     // Only the first instance is used.
-                    foreach (ManagementObject wmi in WmiCall("cimv2", "Select * from Win32_ComputerSystemProduct"))
+                    using (ManagementObjectCollection wmiCollection = WmiCall("cimv2", "Select * from Win32_ComputerSystemProduct"))
+                    foreach (ManagementObject wmi in wmiCollection)
                     {
                         UUID = wmi["UUID"].ToString();
                         break;
@@ -203,8 +206,8 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
             ManagementScope sc = new ManagementScope(@"\\localhost\root\" + nSpace);
             ObjectQuery q = new ObjectQuery(query);
 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(sc, q);
-            return searcher.Get();
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(sc, q))
+                return searcher.Get();
         }
     }
 }
