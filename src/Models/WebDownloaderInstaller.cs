@@ -273,9 +273,9 @@ namespace SolutionsFrameworkService.ELRITRA.Models
             {
                 if (size > 0)
                 {
-                    // BG_SIZE_UNKNOWN is -1, so the cast makes it 0xFFFFFFFFFFFFFFFF, as BITS reports
-                    // an unknown total and WebClient's -1 becomes. A reported total of that value is
-                    // not taken as the size. Only the first known size is stored and
+                    // BG_SIZE_UNKNOWN is -1, so the cast makes it 0xFFFFFFFFFFFFFFFF, the total that BITS
+                    // gives when it is unknown and that WebClient's -1 becomes when cast. A reported
+                    // total of that value is not taken as the size. Only the first known size is stored and
                     // raises OnDownloadSizeRetrieved.
                     if (DownloadSize == 0 && size != (ulong)BG_SIZE_UNKNOWN)
                     {
