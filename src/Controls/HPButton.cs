@@ -1,7 +1,7 @@
 /*
  * Draws a flat button with rounded top-right and bottom-left corners in a blue, red or white link
  * look. The setters, the mouse enter and leave events and EnabledChanged all funnel into
- * SetNormalColor, SeLinkColor or the hover colour. These set the font, back colour and cursor and
+ * SetNormalColor, SetLinkColor or the hover colour. These set the font, back colour and cursor and
  * then invalidate, and OnPaint draws the whole button itself from BackColor, Text and Font.
  */
 using System;
@@ -33,7 +33,7 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
             {
                 this._IsRedButton = value;
                 if(_IsLinkButton)
-                    SeLinkColor();
+                    SetLinkColor();
                 else
                     SetNormalColor();
             }
@@ -46,13 +46,13 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
             {
                 this._IsLinkButton = value;
                 if (value)
-                    SeLinkColor();
+                    SetLinkColor();
                 else
                     SetNormalColor();
             }
         }
 
-        private void SeLinkColor()
+        private void SetLinkColor()
         {
             this.Font = linkFont;
             this.BackColor = Color.White;
@@ -78,7 +78,7 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
         void HPButton_EnabledChanged(object sender, EventArgs e)
         {
             if (IsLinkButton)
-                SeLinkColor();
+                SetLinkColor();
             else
                 SetNormalColor();
         }
@@ -160,7 +160,7 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
         private void HPButton_MouseLeave(object sender, EventArgs e)
         {
             if (IsLinkButton)
-                SeLinkColor();
+                SetLinkColor();
             else
                 SetNormalColor();
         }
