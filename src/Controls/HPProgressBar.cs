@@ -61,8 +61,6 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
             get { return val; }
             set
             {
-                int oldValue = val;
-                
                 if(value < min) {
                     val = min;
                 } else if(value > max) {
@@ -107,7 +105,7 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
                 text = Text;
             }
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-            RectangleF progressRectangle = (RectangleF)this.ClientRectangle;
+            RectangleF progressRectangle = this.ClientRectangle;
             progressRectangle.Width=Convert.ToSingle(
                  (progressRectangle.Width * (this.Value - this.Minimum) / (this.Maximum - this.Minimum)));
             System.Drawing.Region progressRegion = new System.Drawing.Region(progressRectangle);
