@@ -569,7 +569,7 @@ namespace SolutionsFrameworkService.ELRITRA.Models
                             // timeout.
                             if (this.RetryDelay > 0)
                             {
-                                downloadJob.SetMinimumRetryDelay((uint)this.RetryDelay);
+                                downloadJob.SetMinimumRetryDelay(this.RetryDelay);
                             }
                             if (this.NoProgressTimeout > 0)
                             {
@@ -1235,8 +1235,8 @@ namespace SolutionsFrameworkService.ELRITRA.Models
                 try
                 {
                     if (DebugLog.IsDebug)
-                        DebugLog.LogDebugMessage("Calling GetFileSizeFromHEADRequst");
-                    size = GetFileSizeFromHEADRequst(RemoteFileUrl);
+                        DebugLog.LogDebugMessage("Calling GetFileSizeFromHEADRequest");
+                    size = GetFileSizeFromHEADRequest(RemoteFileUrl);
                     if (size > 0)
                     {
                         this.IsServerValid = true;
@@ -1260,10 +1260,10 @@ namespace SolutionsFrameworkService.ELRITRA.Models
         }
 
 
-        private ulong GetFileSizeFromHEADRequst(string RemoteFileUrl)
+        private ulong GetFileSizeFromHEADRequest(string RemoteFileUrl)
         {
             if (DebugLog.IsDebug)
-                DebugLog.LogDebugMessage("Enter GetFileSizeFromHEADRequst");
+                DebugLog.LogDebugMessage("Enter GetFileSizeFromHEADRequest");
 
             ulong size = 0;
             // Only https URLs are queried, so the server certificate can be checked. Any other
