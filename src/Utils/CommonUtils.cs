@@ -199,29 +199,29 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
                 mgmtClass = new ManagementClass("Win32_DiskPartition");
                 partitionCollection = mgmtClass.GetInstances();
                 searcher = new ManagementObjectSearcher();
-                var Damaged_Hdd = "";
+                var partitionName = "";
                 // The drive letter of %windir%, such as "C". Contains() matches the DeviceID, such
                 // as "C:", as a substring.
-                var Damaged = Environment.GetEnvironmentVariable("windir").Substring(0, 1);
+                var windowsDrive = Environment.GetEnvironmentVariable("windir").Substring(0, 1);
 
-                foreach (ManagementObject ManagementObj in partitionCollection)
+                foreach (ManagementObject partition in partitionCollection)
                 {
-                    Damaged_Hdd = Convert.ToString(ManagementObj["Name"]);
+                    partitionName = Convert.ToString(partition["Name"]);
                     // Backslashes and quotes are escaped so the partition name can sit inside the
                     // quoted WQL DeviceID literal.
-                    var escapedDeviceId = Damaged_Hdd.Replace("\\", "\\\\").Replace("'", "\\'");
+                    var escapedDeviceId = partitionName.Replace("\\", "\\\\").Replace("'", "\\'");
                     // Maps each partition to the logical disks it holds, so free space can be read
                     // from the matching drive letter.
-                    ObjectQuery Qeury = new ObjectQuery("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + escapedDeviceId + "'} where AssocClass = Win32_LogicalDiskToPartition");
-                    searcher.Query = Qeury;
+                    ObjectQuery query = new ObjectQuery("ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + escapedDeviceId + "'} where AssocClass = Win32_LogicalDiskToPartition");
+                    searcher.Query = query;
                     // Each pass reassigns queryCollection, so only the last collection is disposed
                     // in finally.
                     queryCollection = searcher.Get();
-                    foreach (ManagementObject Logical in queryCollection)
+                    foreach (ManagementObject logicalDisk in queryCollection)
                     {
-                        if (((string)Logical["DeviceID"]).Contains(Damaged))
+                        if (((string)logicalDisk["DeviceID"]).Contains(windowsDrive))
                         {
-                            if (double.Parse(Logical["FreeSpace"].ToString()) > size * 2)
+                            if (double.Parse(logicalDisk["FreeSpace"].ToString()) > size * 2)
                                 return true;
 
                             return false;
