@@ -2,7 +2,6 @@ using HP.SupportFramework.Common.Utilities;
 using SolutionsFrameworkService.ELRITRA.Controls;
 using SolutionsFrameworkService.ELRITRA.Models;
 using SolutionsFrameworkService.ELRITRA.Utils;
-using SolutionsFrameworkService.ELRITRA.ViewModels;
 using SolutionsFrameworkService.ELRITRA.Views;
 using System;
 using System.IO;
@@ -81,9 +80,9 @@ int val = Convert.ToInt16(downloadStatusNode.InnerText);
 // are not checked here.
 if (val <= (int)Enum.GetValues(typeof(WebDownloaderInstaller.DownloadStatusType)).Cast<WebDownloaderInstaller.DownloadStatusType>().Max())
 Downloader.DownloadStatus = (WebDownloaderInstaller.DownloadStatusType)val;
-// Status values 0 to 2 are treated as not yet finished, so the download is resumed; StartDownload
+// Statuses up to Downloading are treated as not yet finished, so the download is resumed; StartDownload
 // and the completion event use the same boundary.
-WasDownloading = (int)Downloader.DownloadStatus <= 2;
+WasDownloading = Downloader.DownloadStatus <= WebDownloaderInstaller.DownloadStatusType.Downloading;
 }
 XmlNode downloadProgressNode = elritraFileNode.SelectSingleNode("DownloadProgress");
 if (downloadProgressNode != null)
@@ -133,7 +132,7 @@ if (val <= (int)Enum.GetValues(typeof(WebDownloaderInstaller.InstallStatusType))
 {
 Downloader.InstallStatus = (WebDownloaderInstaller.InstallStatusType)val;
 // Set installation completed flag here since UpdateUI() will not set this if it detects app restart
-IsInstallationCompleted = ((int)Downloader.InstallStatus > 1);
+IsInstallationCompleted = (Downloader.InstallStatus > WebDownloaderInstaller.InstallStatusType.Installing);
 }
 }
 XmlNode mainExitCodeNode = elritraFileNode.SelectSingleNode("MainExitCode");
@@ -198,7 +197,7 @@ Downloader.OnInstallFileNotFound += Downloader_OnInstallEvent;
 }
 /// <summary>
 /// Chooses a path from the saved state: a retry always downloads again; an install that started or
-/// finished only refreshes the UI; a status of 2 or lower downloads; anything else is shown as
+/// finished only refreshes the UI; a status up to Downloading downloads; anything else is shown as
 /// already downloaded.
 /// </summary>
 public void StartDownload(bool isRetry = false)
@@ -209,7 +208,7 @@ if (isRetry)
 {
 bDownload = true;
 }
-else if ((int)Downloader.InstallStatus >= 1)
+else if (Downloader.InstallStatus >= WebDownloaderInstaller.InstallStatusType.Installing)
 {
 if (Downloader.InstallStatus == WebDownloaderInstaller.InstallStatusType.Installing)
 {
@@ -223,7 +222,7 @@ else
 UpdateUI(false, false, false, false);
 }
 }
-else if ((int)Downloader.DownloadStatus <= 2) // Remote file will be downloaded
+else if (Downloader.DownloadStatus <= WebDownloaderInstaller.DownloadStatusType.Downloading) // Remote file will be downloaded
 bDownload = true;
 else // File has already been downloaded
 UpdateUI(true, false, false, false);
@@ -405,8 +404,8 @@ break;
 if (sendEvents)
 {
 DebugLog.LogDebugMessage("UpdateUI-sendEvents: " + Downloader.DownloadStatus);
-// Download statuses above 2 are final, whether they succeeded or failed.
-if ((int)Downloader.DownloadStatus > 2 && OnDownloadComplete != null)
+// Download statuses after Downloading are final, whether they succeeded or failed.
+if (Downloader.DownloadStatus > WebDownloaderInstaller.DownloadStatusType.Downloading && OnDownloadComplete != null)
 OnDownloadComplete(this);
 }
 }
@@ -459,7 +458,7 @@ break;
 }
 if (sendEvents)
 {
-if ((int)Downloader.InstallStatus > 1 /*OnComplete*/)
+if (Downloader.InstallStatus > WebDownloaderInstaller.InstallStatusType.Installing)
 {
 IsInstallationCompleted = true;
 if (OnInstallComplete != null)
