@@ -114,12 +114,12 @@ namespace SolutionsFrameworkService.ELRITRA.Controls
 
             g.Clip = progressRegion;
 
-            SizeF Size = g.MeasureString(text, hpFont);
-            g.DrawString(text, hpFont, System.Drawing.Brushes.White,  (this.Width / 2 ) - (Size.Width / 2), 4);// Set the position of the text
+            SizeF textSize = g.MeasureString(text, hpFont);
+            g.DrawString(text, hpFont, System.Drawing.Brushes.White,  (this.Width / 2 ) - (textSize.Width / 2), 4);// Set the position of the text
 
             g.Clip = controlRegion;
 
-            g.DrawString(text, hpFont, b,  (this.Width / 2 ) - (Size.Width / 2) , 4);// Set the position of the text
+            g.DrawString(text, hpFont, b,  (this.Width / 2 ) - (textSize.Width / 2) , 4);// Set the position of the text
 
             progressRegion.Dispose();
             controlRegion.Dispose();

@@ -241,7 +241,7 @@ namespace SolutionsFrameworkService.ELRITRA.Models
                 }
 
             }
-            catch (Exception exp)
+            catch
             {
                 throw;
             }

@@ -144,7 +144,7 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
         private static extern bool CloseHandle(IntPtr hObject);
 
         [DllImport("advapi32", CharSet = CharSet.Auto)]
-        private static extern bool GetTokenInformation(IntPtr hToken, TOKEN_INFORMATION_CLASS tokenInfoClass, IntPtr TokenInformation, int tokeInfoLength, ref int reqLength);
+        private static extern bool GetTokenInformation(IntPtr hToken, TOKEN_INFORMATION_CLASS tokenInfoClass, IntPtr TokenInformation, int tokenInfoLength, ref int reqLength);
 
         [DllImport("advapi32", CharSet = CharSet.Auto)]
         private static extern bool ConvertSidToStringSid(IntPtr pSID, [In, Out, MarshalAs(UnmanagedType.LPTStr)] ref string pStringSid);

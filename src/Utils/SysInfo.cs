@@ -45,11 +45,11 @@ namespace SolutionsFrameworkService.ELRITRA.Utils
                 // property makes ToString throw and the OS step is abandoned.
                 using (searcher)
                 using (ManagementObjectCollection osCollection = searcher.Get())
-                foreach (ManagementObject mo1 in osCollection)
+                foreach (ManagementObject os in osCollection)
                 {
-                    sku = mo1["OperatingSystemSKU"].ToString() + ".";
-                    osarch = mo1["OSArchitecture"].ToString();
-                    osver = mo1["Version"].ToString();
+                    sku = os["OperatingSystemSKU"].ToString() + ".";
+                    osarch = os["OSArchitecture"].ToString();
+                    osver = os["Version"].ToString();
                 }
 
                 // Environment.OSVersion can report an older version than the real one for
