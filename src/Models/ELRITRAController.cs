@@ -151,99 +151,91 @@ namespace SolutionsFrameworkService.ELRITRA.Models
             {
                 inParams = Param;
             }
-            try
+            if (DebugLog.IsDebug)
+            {
+                DebugLog.LogDebugMessage("CreateDownloadRequest entered", DebugLog.IndentType.IndentAndExit);
+            }
+            XmlDocument doc = null;
+            XmlNode rootNode = null;
+            XmlNode downloadFilesNode = null;
+            if (CommonUtils.ProcessOwnerSID == null)
+            {
+                CommonUtils.InitFolders(0);
+            }
+
+            if (System.IO.File.Exists(CommonUtils.ELRITRADataXmlFile))
             {
                 if (DebugLog.IsDebug)
                 {
-                    DebugLog.LogDebugMessage("CreateDownloadRequest entered", DebugLog.IndentType.IndentAndExit);
-                }
-                XmlDocument doc = null;
-                XmlNode rootNode = null;
-                XmlNode downloadFilesNode = null;
-                if (CommonUtils.ProcessOwnerSID == null)
-                {
-                    CommonUtils.InitFolders(0);
-                }
-
-                if (System.IO.File.Exists(CommonUtils.ELRITRADataXmlFile))
-                {
-                    if (DebugLog.IsDebug)
-                    {
-                        DebugLog.LogDebugMessage(CommonUtils.ELRITRADataXmlFile + " already exists", DebugLog.IndentType.None);
-                    }
-                    XmlUtils.LoadOrSaveXMLDoc(ref doc, CommonUtils.ELRITRADataXmlFile);
-                    rootNode = doc.DocumentElement;
-                    downloadFilesNode = rootNode.SelectSingleNode("ELRITRAFiles");
-                }
-                else
-                {
-                    if (DebugLog.IsDebug)
-                    {
-                        DebugLog.LogDebugMessage(CommonUtils.ELRITRADataXmlFile + " doesnt exist yet, creaating new", DebugLog.IndentType.None);
-                    }
-
-                    doc = new XmlDocument();
-                    rootNode = XmlUtils.AddXmlNode(ref doc, "ELRITRAData", null, doc);
-                    XmlNode infoNode = XmlUtils.AddXmlNode(ref doc, "Properties", null, rootNode);
-
-                    string sessionId = Guid.NewGuid().ToString();
-                    using (RegistryKey settingsKey = Registry.Users.CreateSubKey(CommonUtils.UserSettingsKeyPath)) settingsKey.SetValue("SessionID", sessionId);
-                    XmlUtils.AddXmlNode(ref doc, "SessionID", sessionId, infoNode);
-                    XmlUtils.AddXmlNode(ref doc, "AppVersion", Assembly.GetExecutingAssembly().GetName().Version.ToString(), infoNode);
-                    XmlUtils.AddXmlNode(ref doc, "Start", DateTime.Now.ToUniversalTime().ToString("MM/dd/yyyy HH:mm:ss UTC", System.Globalization.CultureInfo.InvariantCulture), infoNode);
-                    XmlUtils.AddXmlNode(ref doc, "Language", inParams.LC, infoNode);
-                    XmlUtils.AddXmlNode(ref doc, "Country", inParams.CC, infoNode);
-                    XmlUtils.AddXmlNode(ref doc, "FeedbackResponse", string.Empty, infoNode);
-                    XmlUtils.AddXmlNode(ref doc, "FeedbackComment", string.Empty, infoNode);
-
-                    downloadFilesNode = XmlUtils.AddXmlNode(ref doc, "ELRITRAFiles", null, rootNode);
-                }
-
-                if (DebugLog.IsDebug)
-                {
-                    DebugLog.LogDebugMessage("Checking if passed url already exists in metadata file", DebugLog.IndentType.None);
-                }
-                XmlNode downloadFileNode = null;
-                string remoteFileLower = inParams.RemoteFile.ToLower();
-                foreach (XmlNode urlNode in downloadFilesNode.SelectNodes("ELRITRAFile/DownloadUrl"))
-                {
-                    if (string.Equals(urlNode.InnerText.ToLower(), remoteFileLower, StringComparison.Ordinal))
-                    {
-                        downloadFileNode = urlNode;
-                        break;
-                    }
-                }
-
-                if (downloadFileNode == null)
-                {
-                    if (DebugLog.IsDebug)
-                    {
-                        DebugLog.LogDebugMessage("Passed url doesnt exist in metadata file, creating new entry", DebugLog.IndentType.None);
-                    }
-                    downloadFileNode = XmlUtils.AddXmlNode(ref doc, "ELRITRAFile", string.Empty, downloadFilesNode);
-
-                    XmlUtils.AddXmlNode(ref doc, "CallingProcess", ProcessAPI.GetProcessNameById(inParams.CallerPid), downloadFileNode);                    
-                    XmlUtils.AddXmlNode(ref doc, "Browser", Request == null ? string.Empty : Request.UserAgent, downloadFileNode);
-                    XmlUtils.AddXmlNode(ref doc, "LaunchPoint", inParams.Source, downloadFileNode);
-                    XmlUtils.AddXmlNode(ref doc, "DownloadUrl", inParams.RemoteFile, downloadFileNode);
-                    XmlUtils.AddXmlNode(ref doc, "FileTitle", inParams.FileTitle, downloadFileNode);
-                    XmlUtils.AddXmlNode(ref doc, "AttemptType", "0", downloadFileNode);
-                    XmlUtils.AddXmlNode(ref doc, "DownloadStatus", "0", downloadFileNode);
-                }
-                else if (DebugLog.IsDebug)
-                {
-                    DebugLog.LogDebugMessage("Passed url already exists in metadata file, not creating new entry", DebugLog.IndentType.None);
+                    DebugLog.LogDebugMessage(CommonUtils.ELRITRADataXmlFile + " already exists", DebugLog.IndentType.None);
                 }
                 XmlUtils.LoadOrSaveXMLDoc(ref doc, CommonUtils.ELRITRADataXmlFile);
+                rootNode = doc.DocumentElement;
+                downloadFilesNode = rootNode.SelectSingleNode("ELRITRAFiles");
+            }
+            else
+            {
                 if (DebugLog.IsDebug)
                 {
-                    DebugLog.LogDebugMessage("CreateDownloadRequest exiting", DebugLog.IndentType.Exit);
+                    DebugLog.LogDebugMessage(CommonUtils.ELRITRADataXmlFile + " doesnt exist yet, creaating new", DebugLog.IndentType.None);
                 }
 
+                doc = new XmlDocument();
+                rootNode = XmlUtils.AddXmlNode(ref doc, "ELRITRAData", null, doc);
+                XmlNode infoNode = XmlUtils.AddXmlNode(ref doc, "Properties", null, rootNode);
+
+                string sessionId = Guid.NewGuid().ToString();
+                using (RegistryKey settingsKey = Registry.Users.CreateSubKey(CommonUtils.UserSettingsKeyPath)) settingsKey.SetValue("SessionID", sessionId);
+                XmlUtils.AddXmlNode(ref doc, "SessionID", sessionId, infoNode);
+                XmlUtils.AddXmlNode(ref doc, "AppVersion", Assembly.GetExecutingAssembly().GetName().Version.ToString(), infoNode);
+                XmlUtils.AddXmlNode(ref doc, "Start", DateTime.Now.ToUniversalTime().ToString("MM/dd/yyyy HH:mm:ss UTC", System.Globalization.CultureInfo.InvariantCulture), infoNode);
+                XmlUtils.AddXmlNode(ref doc, "Language", inParams.LC, infoNode);
+                XmlUtils.AddXmlNode(ref doc, "Country", inParams.CC, infoNode);
+                XmlUtils.AddXmlNode(ref doc, "FeedbackResponse", string.Empty, infoNode);
+                XmlUtils.AddXmlNode(ref doc, "FeedbackComment", string.Empty, infoNode);
+
+                downloadFilesNode = XmlUtils.AddXmlNode(ref doc, "ELRITRAFiles", null, rootNode);
             }
-            catch
+
+            if (DebugLog.IsDebug)
             {
-                throw;
+                DebugLog.LogDebugMessage("Checking if passed url already exists in metadata file", DebugLog.IndentType.None);
+            }
+            XmlNode downloadFileNode = null;
+            string remoteFileLower = inParams.RemoteFile.ToLower();
+            foreach (XmlNode urlNode in downloadFilesNode.SelectNodes("ELRITRAFile/DownloadUrl"))
+            {
+                if (string.Equals(urlNode.InnerText.ToLower(), remoteFileLower, StringComparison.Ordinal))
+                {
+                    downloadFileNode = urlNode;
+                    break;
+                }
+            }
+
+            if (downloadFileNode == null)
+            {
+                if (DebugLog.IsDebug)
+                {
+                    DebugLog.LogDebugMessage("Passed url doesnt exist in metadata file, creating new entry", DebugLog.IndentType.None);
+                }
+                downloadFileNode = XmlUtils.AddXmlNode(ref doc, "ELRITRAFile", string.Empty, downloadFilesNode);
+
+                XmlUtils.AddXmlNode(ref doc, "CallingProcess", ProcessAPI.GetProcessNameById(inParams.CallerPid), downloadFileNode);                    
+                XmlUtils.AddXmlNode(ref doc, "Browser", Request == null ? string.Empty : Request.UserAgent, downloadFileNode);
+                XmlUtils.AddXmlNode(ref doc, "LaunchPoint", inParams.Source, downloadFileNode);
+                XmlUtils.AddXmlNode(ref doc, "DownloadUrl", inParams.RemoteFile, downloadFileNode);
+                XmlUtils.AddXmlNode(ref doc, "FileTitle", inParams.FileTitle, downloadFileNode);
+                XmlUtils.AddXmlNode(ref doc, "AttemptType", "0", downloadFileNode);
+                XmlUtils.AddXmlNode(ref doc, "DownloadStatus", "0", downloadFileNode);
+            }
+            else if (DebugLog.IsDebug)
+            {
+                DebugLog.LogDebugMessage("Passed url already exists in metadata file, not creating new entry", DebugLog.IndentType.None);
+            }
+            XmlUtils.LoadOrSaveXMLDoc(ref doc, CommonUtils.ELRITRADataXmlFile);
+            if (DebugLog.IsDebug)
+            {
+                DebugLog.LogDebugMessage("CreateDownloadRequest exiting", DebugLog.IndentType.Exit);
             }
         }
     }
